@@ -123,9 +123,8 @@ public class ImageThumbnailProcessor : IImageThumbnailProcessor
 
     public virtual string BuildThumbnailFileName(string imageUrlOrPath, ThumbnailProfile profile)
     {
-        // The extension comes from the source, so a URL with a query string carries that text into
-        // the name.
-        return BuildThumbnailFileName(imageUrlOrPath, profile, Path.GetExtension(imageUrlOrPath));
+        // The extension comes from the source, without a URL's query string.
+        return BuildThumbnailFileName(imageUrlOrPath, profile, Path.GetExtension(GetSourcePath(imageUrlOrPath)));
     }
 
     /// <summary>
@@ -134,6 +133,16 @@ public class ImageThumbnailProcessor : IImageThumbnailProcessor
     public virtual string BuildThumbnailFileName(string imageUrlOrPath, ThumbnailProfile profile, string extension)
     {
         return
-            $"{Path.GetFileNameWithoutExtension(imageUrlOrPath)}_{profile.ImageQuality}_{profile.Width}x{profile.Height}{extension}";
+            $"{Path.GetFileNameWithoutExtension(GetSourcePath(imageUrlOrPath))}_{profile.ImageQuality}_{profile.Width}x{profile.Height}{extension}";
+    }
+
+    /// <summary>
+    /// A URL without its query string and fragment; a file path as it is.
+    /// </summary>
+    protected virtual string GetSourcePath(string imageUrlOrPath)
+    {
+        return Uri.TryCreate(imageUrlOrPath, UriKind.Absolute, out var uri) && !uri.IsFile
+            ? imageUrlOrPath.Split('?', '#')[0]
+            : imageUrlOrPath;
     }
 }

@@ -99,6 +99,7 @@ public class ImageThumbnailProcessorTests : IDisposable
     public async Task GeneratesOneThumbnailFromAnImageUrl()
     {
         AssertWideThumbnail(await _processor.GenerateThumbnailAsync(_imageUrl, WideProfile));
+        AssertWideThumbnail(await _processor.GenerateThumbnailAsync(_imageUrl + "?v=1.2", WideProfile));
     }
 
     [Fact]
