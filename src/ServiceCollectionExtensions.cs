@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using ThumbnailConfiguration = GALREVAN.Framework.Images.ThumbnailConfiguration;
-using ThumbnailProfile = GALREVAN.Framework.Images.ThumbnailProfile;
 
 namespace GALREVAN.Framework.Images;
 
@@ -14,7 +12,7 @@ public static class ServiceCollectionExtensions
         services.AddHttpClient();
         // A missing "ThumbnailConfiguration" section falls back to one portrait profile; a present
         // section is used as bound, even with no profiles.
-        ThumbnailConfiguration thumbnailSettings = configuration.GetSection("ThumbnailConfiguration").Get<GALREVAN.Framework.Images.ThumbnailConfiguration>()
+        ThumbnailConfiguration thumbnailSettings = configuration.GetSection("ThumbnailConfiguration").Get<ThumbnailConfiguration>()
                                                    ?? new ThumbnailConfiguration()
                                                    {
                                                        OutputFolder = "path/to/output/folder",
